@@ -535,18 +535,33 @@ namespace ColobotDatFilePackerUnpackerApp
 
         private void mWorker_ProgressMilestone(DatWorker aDatWorker, object aPayload)
         {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new DatWorker.WorkerEventHandler(this.mWorker_ProgressMilestone), aDatWorker, aPayload);
+                return;
+            }
             int aMilestone = (int)aPayload;
             this.mProgressBar.Value = aMilestone;
         }
 
         private void mWorker_StatusChange(DatWorker aDatWorker, object aPayload)
         {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new DatWorker.WorkerEventHandler(this.mWorker_StatusChange), aDatWorker, aPayload);
+                return;
+            }
             this.mStatusBar.Text = (string)aPayload;
             this.mText.Text += ((string)aPayload) + Environment.NewLine;
         }
 
         private void mWorker_WorkDone(DatWorker aDatWorker, object aPayload)
         {
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new DatWorker.WorkerEventHandler(this.mWorker_WorkDone), aDatWorker, aPayload);
+                return;
+            }
             this.mWorker.Dispose();
             this.mWorker = null;
             this.SetButtonsForNonProcessingState();
