@@ -30,8 +30,12 @@ namespace ColobotDatFilePackerUnpackerApp.Tests
             return folder;
         }
 
-        internal static void Wait( DatWorker aWorker )
+        /// <summary>
+        /// Starts aWorker and waits for its thread to end
+        /// </summary>
+        internal static void StartAndWait( DatWorker aWorker )
         {
+            aWorker.Start();
             Assert.True( aWorker.Thread.Join( 20000 ), "worker did not end" );
         }
 
@@ -77,16 +81,23 @@ namespace ColobotDatFilePackerUnpackerApp.Tests
             string folder = MakeFolder( 3 );
             string target = folder + "_out";
             Directory.CreateDirectory( target );
+            System.Collections.Generic.List<string> statuses = new System.Collections.Generic.List<string>();
             CipherStream.mCipher = CipherStream.mColobotDemoCipher;
             try
             {
-                Wait( new StoreWorker( folder + ".dat", folder ) );
-                Wait( new ExtractionWorker( folder + ".dat", target ) );
+                // a caller that subscribes well after construction still gets every event
+                StoreWorker store = new StoreWorker( folder + ".dat", folder );
+                System.Threading.Thread.Sleep( 300 );
+                store.StatusChange += delegate( DatWorker aWorker, object aPayload ) { statuses.Add( (string)aPayload ); };
+                StartAndWait( store );
+                StartAndWait( new ExtractionWorker( folder + ".dat", target ) );
             }
             finally
             {
                 CipherStream.mCipher = CipherStream.mColobotCipher;
             }
+            Assert.Equal( "Creating Records and Writing Archive Header...", statuses[0] );
+            Assert.Equal( "Task Completed Successfuly - Processed 3 Records.", statuses[statuses.Count - 1] );
             Assert.Equal( 3, Directory.GetFiles( target ).Length );
             foreach ( string file in Directory.GetFiles( folder ) )
                 Assert.Equal( File.ReadAllBytes( file ), File.ReadAllBytes( Path.Combine( target, Path.GetFileName( file ) ) ) );
@@ -100,7 +111,7 @@ namespace ColobotDatFilePackerUnpackerApp.Tests
             StoreWorker worker = new StoreWorker( folder + ".dat", folder );
             worker.StatusChange += delegate( DatWorker aWorker, object aPayload ) { status = (string)aPayload; };
             worker.Abort();
-            Wait( worker );
+            StartAndWait( worker );
             Assert.Equal( "Task ABORTED!", status );
         }
 

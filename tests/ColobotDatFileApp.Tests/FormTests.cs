@@ -42,7 +42,7 @@ namespace ColobotDatFilePackerUnpackerApp.Tests
         public void PeekListsEachRecordInHex()
         {
             string folder = DatTests.MakeFolder( 3 );
-            DatTests.Wait( new StoreWorker( folder + ".dat", folder ) );
+            DatTests.StartAndWait( new StoreWorker( folder + ".dat", folder ) );
             using ( ColobotDatFileApp form = new ColobotDatFileApp() )
             {
                 ( (TextBox)Field( form, "mDatFile" ) ).Text = folder + ".dat";
@@ -62,7 +62,7 @@ namespace ColobotDatFilePackerUnpackerApp.Tests
                 try
                 {
                     ( (RadioButton)Field( form, "mCeebot" ) ).Checked = true;
-                    DatTests.Wait( new StoreWorker( folder + ".dat", folder ) );
+                    DatTests.StartAndWait( new StoreWorker( folder + ".dat", folder ) );
                     ( (TextBox)Field( form, "mDatFile" ) ).Text = folder + ".dat";
                     Click( form, "mPeek_Click" );
                     Assert.Contains( "file0.txt", Text( form, "mText" ) );

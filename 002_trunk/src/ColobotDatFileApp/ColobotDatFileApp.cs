@@ -531,6 +531,7 @@ namespace ColobotDatFilePackerUnpackerApp
             this.mWorker.ProgressMilestone += new DatWorker.WorkerEventHandler(this.mWorker_ProgressMilestone);
             this.mWorker.StatusChange += new DatWorker.WorkerEventHandler(this.mWorker_StatusChange);
             this.mWorker.WorkDone += new DatWorker.WorkerEventHandler(this.mWorker_WorkDone);
+            this.mWorker.Start();
         }
 
         private void mWorker_ProgressMilestone(DatWorker aDatWorker, object aPayload)
@@ -598,6 +599,7 @@ namespace ColobotDatFilePackerUnpackerApp
             this.mWorker.ProgressMilestone += new DatWorker.WorkerEventHandler(this.mWorker_ProgressMilestone);
             this.mWorker.StatusChange += new DatWorker.WorkerEventHandler(this.mWorker_StatusChange);
             this.mWorker.WorkDone += new DatWorker.WorkerEventHandler(this.mWorker_WorkDone);
+            this.mWorker.Start();
         }
 
 

@@ -41,8 +41,15 @@ namespace ColobotDatFilePackerUnpackerApp
 			mDatFile = aDatFile;
 			mDatFolder = aDatFolder;
 
-			// Create thread
+			// Create thread, Start() runs it once the caller has subscribed to the events
 			mThread = new System.Threading.Thread( new ThreadStart( StartRun ) );
+		}
+
+		/// <summary>
+		/// Starts the worker thread, to be called after subscribing to the events
+		/// </summary>
+		public void Start()
+		{
 			mThread.Start();
 		}
 
