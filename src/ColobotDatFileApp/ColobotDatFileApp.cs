@@ -26,8 +26,8 @@ namespace ColobotDatFilePackerUnpackerApp
         private System.Windows.Forms.Button mChooseDatFile;
         private System.Windows.Forms.OpenFileDialog mOpenFileDialog;
         private System.Windows.Forms.Button mPeek;
-        private System.Windows.Forms.Label label1;
-        private System.Windows.Forms.Label label2;
+        private System.Windows.Forms.Label mDatFileLabel;
+        private System.Windows.Forms.Label mDatFolderLabel;
         private System.Windows.Forms.FolderBrowserDialog mFolderBrowserDialog;
         private System.Windows.Forms.TextBox mDatFolder;
         private System.Windows.Forms.Button mBrowseDatFolder;
@@ -109,10 +109,10 @@ namespace ColobotDatFilePackerUnpackerApp
             this.mAbort = new System.Windows.Forms.Button();
             this.mStore = new System.Windows.Forms.Button();
             this.mExtract = new System.Windows.Forms.Button();
-            this.label2 = new System.Windows.Forms.Label();
+            this.mDatFolderLabel = new System.Windows.Forms.Label();
             this.mBrowseDatFolder = new System.Windows.Forms.Button();
             this.mDatFolder = new System.Windows.Forms.TextBox();
-            this.label1 = new System.Windows.Forms.Label();
+            this.mDatFileLabel = new System.Windows.Forms.Label();
             this.mChooseDatFile = new System.Windows.Forms.Button();
             this.mDatFile = new System.Windows.Forms.TextBox();
             this.mPeek = new System.Windows.Forms.Button();
@@ -186,10 +186,10 @@ namespace ColobotDatFilePackerUnpackerApp
             this.mPanel_Top.Controls.Add(this.mAbort);
             this.mPanel_Top.Controls.Add(this.mStore);
             this.mPanel_Top.Controls.Add(this.mExtract);
-            this.mPanel_Top.Controls.Add(this.label2);
+            this.mPanel_Top.Controls.Add(this.mDatFolderLabel);
             this.mPanel_Top.Controls.Add(this.mBrowseDatFolder);
             this.mPanel_Top.Controls.Add(this.mDatFolder);
-            this.mPanel_Top.Controls.Add(this.label1);
+            this.mPanel_Top.Controls.Add(this.mDatFileLabel);
             this.mPanel_Top.Controls.Add(this.mChooseDatFile);
             this.mPanel_Top.Controls.Add(this.mDatFile);
             this.mPanel_Top.Controls.Add(this.mPeek);
@@ -264,14 +264,14 @@ namespace ColobotDatFilePackerUnpackerApp
             this.mExtract.Text = "Extract (DAT File -> DAT Folder)";
             this.mExtract.Click += new System.EventHandler(this.mExtract_Click);
             // 
-            // label2
+            // mDatFolderLabel
             // 
-            this.label2.Location = new System.Drawing.Point(8, 32);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(80, 20);
-            this.label2.TabIndex = 6;
-            this.label2.Text = "DAT Folder:";
-            this.label2.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+            this.mDatFolderLabel.Location = new System.Drawing.Point(8, 32);
+            this.mDatFolderLabel.Name = "mDatFolderLabel";
+            this.mDatFolderLabel.Size = new System.Drawing.Size(80, 20);
+            this.mDatFolderLabel.TabIndex = 6;
+            this.mDatFolderLabel.Text = "DAT Folder:";
+            this.mDatFolderLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             // 
             // mBrowseDatFolder
             // 
@@ -291,14 +291,14 @@ namespace ColobotDatFilePackerUnpackerApp
             this.mDatFolder.Text = "";
             this.mDatFolder.Validating += new System.ComponentModel.CancelEventHandler(this.FileAndFolder_Validating);
             // 
-            // label1
+            // mDatFileLabel
             // 
-            this.label1.Location = new System.Drawing.Point(8, 8);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(80, 20);
-            this.label1.TabIndex = 3;
-            this.label1.Text = "DAT File:";
-            this.label1.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+            this.mDatFileLabel.Location = new System.Drawing.Point(8, 8);
+            this.mDatFileLabel.Name = "mDatFileLabel";
+            this.mDatFileLabel.Size = new System.Drawing.Size(80, 20);
+            this.mDatFileLabel.TabIndex = 3;
+            this.mDatFileLabel.Text = "DAT File:";
+            this.mDatFileLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
             // 
             // mChooseDatFile
             // 
@@ -390,12 +390,12 @@ namespace ColobotDatFilePackerUnpackerApp
 
         private void mPeek_Click(object sender, System.EventArgs e)
         {
-            CipherStream dattfff_Steam =
+            CipherStream lDatStream =
                 new CipherStream(this.mDatFile.Text, FileMode.Open);
 
-            BinaryReader dattfff_Reader = new BinaryReader(dattfff_Steam);
+            BinaryReader lDatReader = new BinaryReader(lDatStream);
 
-            Int32 lNbFiles = dattfff_Reader.ReadInt32( );
+            Int32 lNbFiles = lDatReader.ReadInt32( );
             byte[] lFilenameBuffer;
 
             StringBuilder lRetVal = new StringBuilder( );
@@ -404,15 +404,15 @@ namespace ColobotDatFilePackerUnpackerApp
 
             for (int i = 0; i < lNbFiles; i++)
             {
-                lFilenameBuffer = dattfff_Reader.ReadBytes( 16 );
+                lFilenameBuffer = lDatReader.ReadBytes( 16 );
                 lRetVal.AppendFormat("{0,-16} {1:X8}h {2:X8}h" + Environment.NewLine,
-                    this.ReadSZ( lFilenameBuffer ), dattfff_Reader.ReadInt32( ),
-                    dattfff_Reader.ReadInt32( ));
+                    this.ReadSZ( lFilenameBuffer ), lDatReader.ReadInt32( ),
+                    lDatReader.ReadInt32( ));
             }
 
             this.mText.Text = lRetVal.ToString( );
 
-            dattfff_Reader.Close( );
+            lDatReader.Close( );
         }
         private string ReadSZ(Byte[] aBuffer)
         {

@@ -55,10 +55,10 @@ namespace ColobotDatFilePackerUnpackerApp
 		{
 			// get the buffer from the key string, 
 			// if string it to long an exception is thrown
-			byte[] d = new byte[16];
-			SetSZ( Key, d );
+			byte[] keyBuffer = new byte[16];
+			SetSZ( Key, keyBuffer );
 			// write key
-			aWriter.Write( d );
+			aWriter.Write( keyBuffer );
 			// write offset
 			aWriter.Write( Offset );
 			// write size
