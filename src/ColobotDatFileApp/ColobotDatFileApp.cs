@@ -541,8 +541,7 @@ namespace ColobotDatFilePackerUnpackerApp
                 this.BeginInvoke(new DatWorker.WorkerEventHandler(this.mWorker_ProgressMilestone), aDatWorker, aPayload);
                 return;
             }
-            int aMilestone = (int)aPayload;
-            this.mProgressBar.Value = aMilestone;
+            this.mProgressBar.Value = (int)aPayload;
         }
 
         private void mWorker_StatusChange(DatWorker aDatWorker, object aPayload)

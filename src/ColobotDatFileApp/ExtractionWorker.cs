@@ -67,7 +67,7 @@ namespace ColobotDatFilePackerUnpackerApp
 					rec.WritePayloadToFile( mDatFolder );
 					bytesRead += rec.Size;
 
-					OnProgressMilestone( (int)( (float)bytesRead / allBytes * 100 ) );
+					OnProgressMilestone( (int)( bytesRead / allBytes * 100 ) );
 
 					// Clear
 					rec.Dispose();

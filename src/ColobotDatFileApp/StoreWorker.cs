@@ -64,7 +64,7 @@ namespace ColobotDatFilePackerUnpackerApp
 					rec.WriteRecordToArchive( mWriter );
 					bytesWritten += rec.Size;
 
-					OnProgressMilestone( (int)( (float)bytesWritten / mArchiveSize * 100 ) );
+					OnProgressMilestone( (int)( bytesWritten / mArchiveSize * 100 ) );
 
 					// Clear
 					rec.Dispose();
@@ -116,7 +116,7 @@ namespace ColobotDatFilePackerUnpackerApp
 		private void WriteHeader()
 		{
 			// Write record count first
-			mWriter.Write( (int)mRecordCount );
+			mWriter.Write( mRecordCount );
 			// Write all records
 			for( int i = 0; i < mRecordCount; i++ )
 				mDatRecords[i].WriteRecordHeader( mWriter );
